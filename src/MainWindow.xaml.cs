@@ -322,4 +322,56 @@ del %0
             });
         }
     }
+
+    public enum ModalType { Info, Error, YesNo }
+
+    public partial class MainWindow
+    {
+        // ============================================================
+        //                   WINDOW STATE AND TOASTS
+        // ============================================================
+
+        private const string CURRENT_VERSION = "1.0.0";
+        private const string VERSION_URL = "https://downloads.example/version.txt";
+
+        private DispatcherTimer _updateCheckTimer;
+        private bool _updatePopupShown;
+        private TaskCompletionSource<bool> _modalTcs;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            StartBackgroundUpdateChecker();
+        }
+
+        private void ShowToast(string kind, string title, string message)
+        {
+            (string bg, string bdr) = kind == "err" ? ("#2B1A1A", "#6B2B2B") : ("#1A1E2B", "#2B3F6B");
+
+            var body = new StackPanel();
+            body.Children.Add(new TextBlock { Text = title, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Text") });
+            body.Children.Add(new TextBlock { Text = message, FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("Text") });
+
+            var toast = new Border
+            {
+                Child = body,
+                Width = 300,
+                Padding = new Thickness(14, 10, 14, 10),
+                Margin = new Thickness(0, 0, 0, 10),
+                CornerRadius = new CornerRadius(12),
+                BorderThickness = new Thickness(1),
+                Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(bg)),
+                BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(bdr)),
+            };
+            ToastHost.Children.Add(toast);
+
+            var removeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+            removeTimer.Tick += (s, e) =>
+            {
+                removeTimer.Stop();
+                ToastHost.Children.Remove(toast);
+            };
+            removeTimer.Start();
+        }
+    }
 }

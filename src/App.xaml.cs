@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace JalveVik
+{
+    public partial class App : Application
+    {
+    }
+}
