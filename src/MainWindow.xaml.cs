@@ -85,7 +85,7 @@ namespace JalveVik
 
             ShowModalAsync(
                 type: ModalType.Info,
-                title: $"Update Available",
+                title: "Update Available",
                 subtitle: $"Version {newVersion} is ready",
                 paragraphs: new[] {
             "You are on version " + CURRENT_VERSION + ".",
